@@ -213,6 +213,12 @@ namespace ConstanceDebug
         }
     }
 
+    /// <summary>How a Hunt candidate's value is read: a number, a bool, a collection's count or a reference.</summary>
+    internal enum CandKind { Number, Flag, Count, Ref }
+
+    /// <summary>Hunt filters; Value keeps the candidates near a typed number (the default branch of Filter).</summary>
+    internal enum HuntOp { Changed, Unchanged, Increased, Decreased, Value }
+
     /// <summary>
     /// One snapshot candidate: where a value lives (a Root object or a static type, the Owner
     /// instance, the Field and a dotted Path) and its values at snapshot time and after the latest

@@ -14,6 +14,17 @@ using System.Text;
 
 namespace ConstanceDebug
 {
+    /// <summary>What a Discover result is; the order is that of the Fields/Methods/Types toolbar.</summary>
+    internal enum HitKind { Field, Method, Type }
+
+    /// <summary>One Discover result: the Type.Member spec and a short detail such as the member's type.</summary>
+    internal class Hit
+    {
+        public HitKind Kind;
+        public string Spec;
+        public string Detail;
+    }
+
     /// <summary>Searches the detected game assemblies for a keyword.</summary>
     internal static class Discovery
     {

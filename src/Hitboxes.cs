@@ -22,6 +22,9 @@ using UnityEngine.SceneManagement;
 
 namespace ConstanceDebug
 {
+    /// <summary>Collider categories, in the order of Hitboxes.Names and Colours.</summary>
+    internal enum HitCat { Hazard, Enemy, Ground, Trigger, Other }
+
     // ======================================================================
     // Hitboxes.
     //

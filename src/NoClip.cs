@@ -13,6 +13,9 @@ using UnityEngine;
 
 namespace ConstanceDebug
 {
+    /// <summary>How the player's physics behaves while noclip is on, in the order of the Tools tab toolbar.</summary>
+    internal enum NoclipMode { Plain, IgnoreSolids, FreezeBody }
+
     /// <summary>
     /// Move freely through walls: while active the located player object's Transform is driven
     /// directly along the WASD/arrow axes. In IgnoreSolids mode the player's colliders ignore
