@@ -36,5 +36,20 @@ namespace ConstanceDebugMenu.Tests
         }
 
         public static string Screen { get { return StandInPlayer.ScreenText; } }
+
+        /// <summary>Everything the plugin logged so far (BepInEx/LogOutput.log).</summary>
+        public static string Log { get { return File.ReadAllText(Path.Combine("BepInEx", "LogOutput.log")); } }
+
+        /// <summary>Opens the debug menu if it is closed, then clicks the tab when one is named.</summary>
+        public static void OpenMenu(string tab = null)
+        {
+            if (!Screen.Contains("== Constance Debug Menu")) Do("press F6");
+            if (tab != null) Do("click " + tab);
+        }
+
+        public static void CloseMenu()
+        {
+            if (Screen.Contains("== Constance Debug Menu")) Do("press F6");
+        }
     }
 }
