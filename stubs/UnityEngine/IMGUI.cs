@@ -73,7 +73,7 @@ namespace UnityEngine
             clipping = other.clipping;
         }
 
-        public string name { get; set; } = "";
+        internal string name { get; set; } = "";
         public bool wordWrap { get; set; }
         public TextClipping clipping { get; set; }
 

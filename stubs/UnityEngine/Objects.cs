@@ -118,7 +118,7 @@ namespace UnityEngine
             if (IsNull(go)) return;
             if (!IsNull(go.transform.parent))
             {
-                World.Report("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
+                World.Report("DontDestroyOnLoad: " + go.name + " has a parent, so it stays in its scene (only whole hierarchies are kept).");
                 return;
             }
             go.MoveToScene(SceneManager.DontDestroyScene);
@@ -161,10 +161,6 @@ namespace UnityEngine
         internal SceneData Scene;
         private bool _activeSelf = true;
         private readonly Transform _transform;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {
@@ -259,37 +255,24 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            Collect(type, list, false, false);
-            return list.ToArray();
-        }
-
-        /// <summary>Components of the type on this object and, with deep, its children, depth first.</summary>
-        internal void Collect(Type type, List<Component> into, bool deep, bool includeInactive)
+        /// <summary>Components of the type on this object and its children, depth first (inactive ones skipped unless included).</summary>
+        internal void Collect(Type type, List<Component> into, bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) return;
             foreach (Component c in Components)
             {
                 if (!c.Destroyed && type.IsInstanceOfType(c)) into.Add(c);
             }
-            if (!deep) return;
             foreach (Transform child in _transform.Children.ToArray())
             {
-                child.gameObject.Collect(type, into, true, includeInactive);
+                child.gameObject.Collect(type, into, includeInactive);
             }
         }
 
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
-        }
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        internal T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<Component>();
-            Collect(typeof(T), list, true, includeInactive);
+            Collect(typeof(T), list, includeInactive);
             var result = new T[list.Count];
             for (int i = 0; i < result.Length; i++) result[i] = (T)(object)list[i];
             return result;
@@ -340,16 +323,6 @@ namespace UnityEngine
             return Go.GetComponent(type);
         }
 
-        public T[] GetComponents<T>()
-        {
-            return Go.GetComponents<T>();
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            return Go.GetComponents(type);
-        }
-
         public T[] GetComponentsInChildren<T>()
         {
             return Go.GetComponentsInChildren<T>(false);
@@ -358,7 +331,7 @@ namespace UnityEngine
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
         {
             var list = new List<Component>();
-            Go.Collect(type, list, true, includeInactive);
+            Go.Collect(type, list, includeInactive);
             return list.ToArray();
         }
 
@@ -387,7 +360,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
 
         /// <summary>Enabled and on an active GameObject: the behaviour gets its messages.</summary>
-        public bool isActiveAndEnabled
+        internal bool isActiveAndEnabled
         {
             get { return enabled && !Destroyed && Go != null && Go.activeInHierarchy; }
         }

@@ -192,18 +192,16 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A material: its shader and the integer properties set on it.</summary>
+    /// <summary>A material, named after its shader, with the integer properties set on it.</summary>
     public class Material : Object
     {
         private readonly Dictionary<string, int> _ints = new Dictionary<string, int>();
 
         public Material(Shader shader)
         {
-            this.shader = shader ?? throw new ArgumentNullException(nameof(shader));
+            if (shader == null) throw new ArgumentNullException(nameof(shader));
             name = shader.name;
         }
-
-        public Shader shader { get; private set; }
 
         public void SetInt(string name, int value)
         {

@@ -15,17 +15,13 @@ namespace UnityEngine.SceneManagement
     /// <summary>One loaded (or formerly loaded) scene; each load makes a new one.</summary>
     internal sealed class SceneData
     {
-        private static int _lastHandle;
-
         internal SceneData(string name)
         {
             Name = name;
-            Handle = ++_lastHandle;
             Loaded = true;
         }
 
         internal readonly string Name;
-        internal readonly int Handle;
         internal bool Loaded;
     }
 
@@ -40,12 +36,6 @@ namespace UnityEngine.SceneManagement
 
         public string name { get { return _data != null ? _data.Name : null; } }
         public bool isLoaded { get { return _data != null && _data.Loaded; } }
-        public int handle { get { return _data != null ? _data.Handle : 0; } }
-
-        public static bool operator ==(Scene a, Scene b) { return a.handle == b.handle; }
-        public static bool operator !=(Scene a, Scene b) { return a.handle != b.handle; }
-        public override bool Equals(object o) { return o is Scene s && s.handle == handle; }
-        public override int GetHashCode() { return handle; }
     }
 
     public static class SceneManager
@@ -157,8 +147,6 @@ namespace UnityEngine
         }
 
         public bool isDone { get; private set; }
-
-        public float progress { get { return isDone ? 1f : 0f; } }
 
         internal void Finish()
         {

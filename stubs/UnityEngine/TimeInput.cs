@@ -6,7 +6,6 @@
  * StandInPlayer applies at the start of each frame.
  */
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {

@@ -93,7 +93,7 @@ namespace UnityEngine
         }
 
         /// <summary>World scale: the product of the local scales up the hierarchy.</summary>
-        public Vector3 lossyScale
+        internal Vector3 lossyScale
         {
             get { return ParentRaw == null ? _localScale : Vector3.Scale(ParentRaw.lossyScale, _localScale); }
         }
