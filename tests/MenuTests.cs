@@ -23,7 +23,8 @@ namespace ConstanceDebugMenu.Tests
                 Game.Do("press F6");
                 Assert.Contains("== Constance Debug Menu   [F6 to hide] ==", Game.Screen);
                 Assert.Contains("Menu opened (key detected via Update)", Game.Log.Substring(mark));
-                Assert.Contains("Hunt | Tools | Unlocks", Game.Screen);
+                // The tab toolbar, whichever tab an earlier test left selected.
+                Assert.Matches(@"Player>? \| <?Hunt>? \| <?Tools>? \| <?Unlocks", Game.Screen);
                 Assert.True(Cursor.visible);
                 Assert.Equal(CursorLockMode.None, Cursor.lockState);
                 Game.Do("press F6");
