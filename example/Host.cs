@@ -65,6 +65,9 @@ namespace ConstanceDebugMenu.Example
                     StandInPlayer.KeyUp(key);
                     break;
                 case "click" when rest.Length > 0:
+                    // The text is taken as typed after "click ", so "click    yellow" reaches a
+                    // control whose text starts with spaces.
+                    rest = line.Trim().Substring(words[0].Length + 1);
                     // "click Set #2" clicks the second control whose text starts with "Set".
                     int hash = rest.LastIndexOf(" #", StringComparison.Ordinal);
                     n = 1;
