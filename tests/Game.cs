@@ -51,5 +51,12 @@ namespace ConstanceDebugMenu.Tests
         {
             if (Screen.Contains("== Constance Debug Menu")) Do("press F6");
         }
+
+        /// <summary>Closes the menu on its first tab (Player), as it was at the start.</summary>
+        public static void ResetMenu()
+        {
+            OpenMenu("Player");
+            CloseMenu();
+        }
     }
 }
