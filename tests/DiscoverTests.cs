@@ -14,14 +14,13 @@ namespace ConstanceDebugMenu.Tests
     [Collection("Game")]
     public class DiscoverTests
     {
-        private static CConPlayer Player { get { return CConSceneRegistry.Instance.Get<CConPlayer>(); } }
 
         [Fact]
         public void FieldsScanBindsHealthForThePlayerTab()
         {
             string health = Features.HealthE.Value, max = Features.MaxHealthE.Value;
-            Player.maxHealth = 5f;
-            Player.health = 4f;
+            Game.Player.maxHealth = 5f;
+            Game.Player.health = 4f;
             Game.OpenMenu("Discover");
             try
             {
@@ -37,7 +36,7 @@ namespace ConstanceDebugMenu.Tests
             {
                 Features.Assign(Features.HealthE, health, false);
                 Features.Assign(Features.MaxHealthE, max, false);
-                Player.health = 5f;
+                Game.Player.health = 5f;
                 Game.CloseMenu();
             }
         }

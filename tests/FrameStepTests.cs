@@ -21,10 +21,6 @@ namespace ConstanceDebugMenu.Tests
             get { return CConSceneRegistry.Instance.Get<CConSpeedrunTimer>().Elapsed.TotalSeconds; }
         }
 
-        private static CConPlayer Player
-        {
-            get { return GameObject.FindWithTag("Player").GetComponent<CConPlayer>(); }
-        }
 
         /// <summary>Frame-step as a test needs it: one step is 1/60 s, the timer counts seconds.</summary>
         private static void Defaults()
@@ -72,7 +68,7 @@ namespace ConstanceDebugMenu.Tests
             Defaults();
             // A "timer" that the game never moves on its own.
             Features.Assign(Features.TimerE, "Constance.CConPlayer.maxHealth", false);
-            CConPlayer player = Player;
+            CConPlayer player = Game.Player;
             Game.OpenMenu("Tools");
             try
             {
@@ -146,7 +142,7 @@ namespace ConstanceDebugMenu.Tests
             Defaults();
             Features.LockPaint = false;
             Features.Assign(Features.FreezeMethodsE, "", false);
-            CConPlayer player = Player;
+            CConPlayer player = Game.Player;
             player.paint = 100;
             Game.OpenMenu("Discover");
             Game.Do("type 1 CConPlayer", "click Methods", "click Scan", "frames 1");

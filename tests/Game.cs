@@ -4,6 +4,7 @@
  * the one "Game" collection, so tests never run in parallel.
  */
 using System;
+using Constance;
 using System.IO;
 using ConstanceDebugMenu.Example;
 using UnityEngine;
@@ -36,6 +37,9 @@ namespace ConstanceDebugMenu.Tests
         }
 
         public static string Screen { get { return StandInPlayer.ScreenText; } }
+
+        /// <summary>The game's player, whichever room is loaded.</summary>
+        public static CConPlayer Player { get { return CConSceneRegistry.Instance.Get<CConPlayer>(); } }
 
         /// <summary>Everything the plugin logged so far (BepInEx/LogOutput.log).</summary>
         public static string Log { get { return File.ReadAllText(Path.Combine("BepInEx", "LogOutput.log")); } }

@@ -19,15 +19,14 @@ namespace ConstanceDebugMenu.Tests
     [Collection("Game")]
     public class HuntTests
     {
-        private static CConPlayer Player { get { return CConSceneRegistry.Instance.Get<CConPlayer>(); } }
 
         /// <summary>The player at P01's entrance with full health and paint, the Hunt tab open.</summary>
         private static void Start(bool nested, bool statics, bool flags)
         {
             SceneManager.LoadScene("Prod_P01");
             Game.Do("frames 1");
-            Player.health = Player.maxHealth = 5f;
-            Player.paint = Player.maxPaint = 100;
+            Game.Player.health = Game.Player.maxHealth = 5f;
+            Game.Player.paint = Game.Player.maxPaint = 100;
             Game.OpenMenu("Hunt");
             Tick("Look inside nested objects", nested);
             Tick("Include static fields", statics);
@@ -57,7 +56,7 @@ namespace ConstanceDebugMenu.Tests
             }
             finally
             {
-                Player.paint = 100;
+                Game.Player.paint = 100;
                 Game.CloseMenu();
             }
         }
@@ -69,19 +68,19 @@ namespace ConstanceDebugMenu.Tests
             try
             {
                 Game.Do("type 1 CConPlayer", "click 1. Snapshot", "frames 1");
-                Player.health = 4f;
-                Player.paint = 90;
+                Game.Player.health = 4f;
+                Game.Player.paint = 90;
                 Game.Do("click Decreased", "frames 1");
                 Assert.Equal(new[] { "health", "paint" }, Paths);
                 // Compared with what the last filter kept (4), not with the snapshot's 5.
-                Player.health = 4.5f;
+                Game.Player.health = 4.5f;
                 Game.Do("click Increased", "frames 1");
                 Assert.Equal(new[] { "health" }, Paths);
                 Game.Do("click Changed", "frames 1");
                 Assert.Empty(Paths);
 
                 Game.Do("click 1. Snapshot", "frames 1");
-                Player.paint = 80;
+                Game.Player.paint = 80;
                 Game.Do("click Unchanged", "frames 1");
                 Assert.Equal(new[] { "health", "maxHealth", "maxPaint" }, Paths);
                 Game.Do("type 2 5", "type 3 0.6", "click Equals", "frames 1");
@@ -95,8 +94,8 @@ namespace ConstanceDebugMenu.Tests
             finally
             {
                 Game.Do("type 3 0.02");
-                Player.health = 5f;
-                Player.paint = 100;
+                Game.Player.health = 5f;
+                Game.Player.paint = 100;
                 Game.CloseMenu();
             }
         }

@@ -15,7 +15,6 @@ namespace ConstanceDebugMenu.Tests
     [Collection("Game")]
     public class InspectorTests
     {
-        private static CConPlayer Player { get { return CConSceneRegistry.Instance.Get<CConPlayer>(); } }
 
         private static void Load(string type, string filter = "")
         {
@@ -26,7 +25,7 @@ namespace ConstanceDebugMenu.Tests
         [Fact]
         public void LoadedTypeFilteredAndSetChangesTheGamesPaint()
         {
-            Player.paint = 100;
+            Game.Player.paint = 100;
             try
             {
                 Load("CConPlayer", "pai");
@@ -34,12 +33,12 @@ namespace ConstanceDebugMenu.Tests
                 Assert.Contains("paint : Int32  {#3 100}  (Set)", Game.Screen);
                 Assert.DoesNotContain("health", Game.Screen);
                 Game.Do("type 3 42", "click Set", "frames 1");
-                Assert.Equal(42, Player.paint);
+                Assert.Equal(42, Game.Player.paint);
                 Assert.Contains("Paint 42/", Game.Screen);
             }
             finally
             {
-                Player.paint = 100;
+                Game.Player.paint = 100;
                 Game.CloseMenu();
             }
         }
@@ -47,7 +46,7 @@ namespace ConstanceDebugMenu.Tests
         [Fact]
         public void OpenUpRootWalkNestedMembersAndTheToggleWritesThere()
         {
-            Rigidbody2D body = Player.GetComponent<Rigidbody2D>();
+            Rigidbody2D body = Game.Player.GetComponent<Rigidbody2D>();
             try
             {
                 Load("Constance.CConPlayer");
@@ -92,7 +91,7 @@ namespace ConstanceDebugMenu.Tests
                 Load("CConPlayer[Player]");
                 Game.Do("click Use as player object", "frames 1");
                 Assert.Equal("Constance.CConPlayer[Player]", Features.PlayerObjectE.Value);
-                Assert.Same(Player.transform, PlayerLocator.Get());
+                Assert.Same(Game.Player.transform, PlayerLocator.Get());
                 Assert.Equal("setting", PlayerLocator.Source);
             }
             finally
@@ -133,7 +132,7 @@ namespace ConstanceDebugMenu.Tests
         [Fact]
         public void UnknownTypeMissingObjectAndBadInputAreReported()
         {
-            Player.paint = 100;
+            Game.Player.paint = 100;
             try
             {
                 Load("NoSuchType");
@@ -146,7 +145,7 @@ namespace ConstanceDebugMenu.Tests
                 Game.Do("type 3 abc", "click Set", "frames 1");
                 Assert.Contains("paint could not be set", Game.Screen);
                 Assert.Contains("paint : Int32  {#3 abc}", Game.Screen);
-                Assert.Equal(100, Player.paint);
+                Assert.Equal(100, Game.Player.paint);
             }
             finally
             {

@@ -20,7 +20,6 @@ namespace ConstanceDebugMenu.Tests
     {
         private const string Cfg = "BepInEx/config/community.constance.debugmenu.cfg";
 
-        private static CConPlayer Player { get { return CConSceneRegistry.Instance.Get<CConPlayer>(); } }
 
         private static void BindPlayerValues()
         {
@@ -34,7 +33,7 @@ namespace ConstanceDebugMenu.Tests
         public void MenuKeyRebindsInTheFileAndReloadConfigRereadsIt()
         {
             string health = Features.HealthE.Value;
-            Player.health = 3f;
+            Game.Player.health = 3f;
             Game.OpenMenu("Discover");
             try
             {
@@ -61,7 +60,7 @@ namespace ConstanceDebugMenu.Tests
             {
                 Plugin.ToggleKey.Value = KeyCode.F6;
                 Features.Assign(Features.HealthE, health, false);
-                Player.health = Player.maxHealth;
+                Game.Player.health = Game.Player.maxHealth;
                 Game.CloseMenu();
             }
         }
@@ -70,9 +69,9 @@ namespace ConstanceDebugMenu.Tests
         public void PlayerTabSetsHealthAndPaintAndKeepsThemAtMax()
         {
             BindPlayerValues();
-            Player.maxHealth = 5f;
-            Player.health = 5f;
-            Player.paint = Player.maxPaint = 100;
+            Game.Player.maxHealth = 5f;
+            Game.Player.health = 5f;
+            Game.Player.paint = Game.Player.maxPaint = 100;
             Features.PauseWhileOpen = false;
             SceneManager.LoadScene("Prod_P01");
             Game.Do("frames 1");
@@ -113,12 +112,12 @@ namespace ConstanceDebugMenu.Tests
                 // Without the lock the spikes do hurt.
                 Game.OpenMenu("Player");
                 Game.Do("click Infinite health", "press F6", "frames 130");
-                Assert.True(Player.health <= 6f);
+                Assert.True(Game.Player.health <= 6f);
             }
             finally
             {
                 Features.LockHealth = Features.LockPaint = false;
-                Player.maxHealth = Player.health = 5f;
+                Game.Player.maxHealth = Game.Player.health = 5f;
                 Game.CloseMenu();
                 SceneManager.LoadScene("Prod_P01");
                 Game.Do("frames 1");
