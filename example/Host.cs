@@ -70,7 +70,6 @@ namespace ConstanceDebugMenu.Example
                     rest = line.Trim().Substring(words[0].Length + 1);
                     // "click Set #2" clicks the second control whose text starts with "Set".
                     int hash = rest.LastIndexOf(" #", StringComparison.Ordinal);
-                    n = 1;
                     if (hash > 0 && int.TryParse(rest.Substring(hash + 2), out n)) rest = rest.Substring(0, hash);
                     else n = 1;
                     StandInPlayer.Click(rest, n);
