@@ -39,6 +39,7 @@ namespace ConstanceDebug
                 return false;
             }
             _load = SceneManager.LoadSceneAsync(level);
+            Rooms.StartReapply(new Vector3(), 0);   // an earlier warp's re-apply window would pin the player in the old room
             _id = id;
             _level = level;
             reason = "Loading level " + level + (string.IsNullOrEmpty(label) ? "" : " (" + label + ")");

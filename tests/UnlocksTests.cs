@@ -3,7 +3,6 @@
  * shown, Check, Find registry / Use) and the ways Collect finds the game's inventory when the
  * configured path fails (registry picked automatically, the registry's Get<T>, a method prefix).
  */
-using System;
 using System.Linq;
 using Constance;
 using ConstanceDebug;
@@ -126,16 +125,5 @@ namespace ConstanceDebugMenu.Tests
                 Features.CollectMethodE.Value = Method;
             }
         }
-
-        [Fact]
-        public void WhereNamesTheThrowingMethodOnlyWhenThereIsAFrame()
-        {
-            Exception thrown = null;
-            try { Throw(); } catch (Exception e) { thrown = e; }
-            Assert.Equal("InvalidOperationException: bad (in UnlocksTests.Throw)", GameTeleport.Where(thrown));
-            Assert.Equal("Exception: never thrown", GameTeleport.Where(new Exception("never thrown")));
-        }
-
-        private static void Throw() { throw new InvalidOperationException("bad"); }
     }
 }

@@ -137,5 +137,27 @@ namespace ConstanceDebugMenu.Tests
                 TearDown();
             }
         }
+
+        [Fact]
+        public void ALevelWarpRightAfterAnotherLeavesThePlayerAtTheNewRoomsEntrance()
+        {
+            Setup(RoomSpec, "");
+            Warps.Forget("P02");
+            try
+            {
+                Player.position = new Vector3(3f, 1f, 0f);
+                Game.Do("frames 50", "press F3", "click P (blue)", "click Save here", "click P01", "frames 3");
+                int mark = Game.Log.Length;
+                Game.Do("click P02", "frames 70");
+                Assert.Contains("Room P02", Game.Screen);
+                Assert.Equal(100f, Player.position.x, 3);
+                Assert.Contains("[Warp] learned entry point for P02", Game.Log.Substring(mark));
+                Assert.Contains("P02|100|1|0|Prod_P02|1|P02 (CConRoom)", File.ReadAllText(Warps.FilePath));
+            }
+            finally
+            {
+                TearDown();
+            }
+        }
     }
 }
