@@ -164,9 +164,9 @@ namespace ConstanceDebug
             // With TimerOnlyIfMoved, only advance when the game's clock moved on its own.
             if (TimerOnlyIfMoved && Math.Abs(cur - _timerExpected) <= 1e-9) return;
             // Each step adds one frame's worth at the configured rate. With TimerUnits 1 and Fps
-            // 60, the expected value goes from 10.0 to about 10.0167, and 60 steps add 1. Math.Max
-            // keeps an Fps below 1 from inflating the increment.
-            _timerExpected += unit / Math.Max(1f, Fps);
+            // 60, the expected value goes from 10.0 to about 10.0167, and 60 steps add 1. The rate
+            // is clamped and rounded as in ApplyTiming, so it matches the frame actually stepped.
+            _timerExpected += unit / Mathf.RoundToInt(Mathf.Clamp(Fps, 1f, 1000f));
             Features.Timer.TrySet(_timerExpected);
         }
 

@@ -43,23 +43,27 @@ namespace ConstanceDebug
 
         /// <summary>
         /// Captures key events for the pure-IMGUI path. Must be called from an OnGUI handler,
-        /// where Event.current is valid.
+        /// where Event.current is valid. True only for the KeyDown of a key not already held.
         /// </summary>
-        public static void OnGUIEvent(UnityEngine.Event e)
+        public static bool OnGUIEvent(UnityEngine.Event e)
         {
             if (e.keyCode == UnityEngine.KeyCode.None)
-                return;
+                return false;
             if (e.type == UnityEngine.EventType.KeyDown)
             {
                 // HashSet.Add returns false for a key already held, so repeated KeyDown events
                 // from key-repeat do not queue another press.
                 if (GuiHeld.Add(e.keyCode))
+                {
                     GuiPressed.Add(e.keyCode);
+                    return true;
+                }
             }
             else if (e.type == UnityEngine.EventType.KeyUp)
             {
                 GuiHeld.Remove(e.keyCode);
             }
+            return false;
         }
 
         /// <summary>
@@ -117,13 +121,16 @@ namespace ConstanceDebug
             catch { _legacyFailed = true; return false; }
         }
 
-        /// <summary>KeyCode -> Key member name, e.g. LeftShift->leftShiftKey, Alpha2->digit2Key.</summary>
-        private static string PropName(UnityEngine.KeyCode k)
+        /// <summary>KeyCode -> Key member name, e.g. LeftShift->leftShiftKey, Alpha2->digit2Key,
+        /// LeftControl->leftCtrlKey, Keypad2->numpad2Key.</summary>
+        internal static string PropName(UnityEngine.KeyCode k)
         {
             // Example: KeyCode.Alpha2 gives "Alpha2", so Substring(5) yields "2" and the name
             // "digit2Key"; KeyCode.LeftArrow gives "leftArrowKey".
             string n = k.ToString();
             if (n.StartsWith("Alpha")) return "digit" + n.Substring(5) + "Key";
+            if (n.StartsWith("Keypad")) return "numpad" + n.Substring(6) + "Key";
+            if (n.EndsWith("Control")) n = n.Replace("Control", "Ctrl");
             if (k == UnityEngine.KeyCode.Return) return "enterKey";
             return char.ToLowerInvariant(n[0]) + n.Substring(1) + "Key";
         }

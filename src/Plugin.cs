@@ -187,11 +187,12 @@ namespace ConstanceDebug
             // Track modifier keys from events, and catch the toggle key here as a bonus if it arrives.
             Event e = Event.current;
             // Every IMGUI event passes through here, and OnGUI can run several times per frame.
-            Keys.OnGUIEvent(e);
+            bool fresh = Keys.OnGUIEvent(e);
 
             if (e.type == EventType.KeyDown && e.keyCode == ToggleKey.Value)
             {
-                ToggleMenu("OnGUI");
+                // A KeyDown repeated while the key is held is not a new press.
+                if (fresh) ToggleMenu("OnGUI");
                 // Marks the event as used, so other IMGUI code does not react to the same key.
                 e.Use();
             }
@@ -319,8 +320,7 @@ namespace ConstanceDebug
                     // The property name is built once, at first lookup, and cached, so a binding
                     // changed later is not followed here. A key name with no matching Keyboard
                     // property disables Input System polling.
-                    string name = ToggleKey.Value.ToString();
-                    string prop = char.ToLower(name[0]) + name.Substring(1) + "Key";   // F10 -> f10Key
+                    string prop = Keys.PropName(ToggleKey.Value);   // F10 -> f10Key
                     _kbKeyProp = kbType.GetProperty(prop);
                     if (_kbCurrent == null || _kbKeyProp == null) { _inputSystemFailed = true; return false; }
                 }

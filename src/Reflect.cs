@@ -282,7 +282,7 @@ namespace ConstanceDebug
 
         /// <summary>
         /// Nullable&lt;T&gt; is unwrapped first, so int? targets int, and null passes through
-        /// unchanged. For example, "00:01:30" becomes a 90-second TimeSpan, 1.5 becomes 1.5
+        /// unchanged. For example, "00:01:30" becomes a 90-second TimeSpan, 1.5 or "1.5" becomes 1.5
         /// seconds, and an enum name is parsed ignoring case. Numeric strings use the invariant
         /// culture, so "3.5" is read with a dot. Bad input throws, and callers catch it.
         /// </summary>
@@ -292,7 +292,7 @@ namespace ConstanceDebug
             t = Nullable.GetUnderlyingType(t) ?? t;
             if (t.IsInstanceOfType(v)) return v;
             if (t == typeof(TimeSpan))
-                return v is string
+                return v is string && ((string)v).Contains(":")
                     ? (object)TimeSpan.Parse((string)v, CultureInfo.InvariantCulture)
                     : TimeSpan.FromSeconds(Convert.ToDouble(v, CultureInfo.InvariantCulture));
             if (t.IsEnum) return v is string ? Enum.Parse(t, (string)v, true) : Enum.ToObject(t, v);

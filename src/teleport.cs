@@ -90,10 +90,12 @@ namespace ConstanceDebug {
             if (room == null) return null;
             // Checked in this order: a parameter that can hold a Transform gets the room itself, a
             // GameObject parameter its game object, any other component type whatever GetComponent
-            // finds there, which may be null and then counts as no fit.
+            // finds there, which may be null and then counts as no fit. A string parameter gets
+            // the id in the room's name.
             if (paramType.IsAssignableFrom(typeof(Transform))) return room;
             if (paramType == typeof(GameObject) || paramType == typeof(UnityEngine.Object)) return room.gameObject;
             if (typeof(Component).IsAssignableFrom(paramType)) return room.GetComponent(paramType);
+            if (paramType == typeof(string)) return IdFromText(room.name);
             return null;
         }
 

@@ -1,7 +1,8 @@
 /*
  * Job 14: the quick-warp window (F3 / the Tools tab's button): its area toolbar, warping by a
- * level load, the position method when no level answers, Save here, Forget, learned entry points
- * and the warp file (BepInEx/config/constance_warps.txt) kept and read back.
+ * level load, the position method when no level answers (with the room call replayed for the
+ * room object and the after-teleport actions), Save here, Forget, learned entry points and the
+ * warp file (BepInEx/config/constance_warps.txt) kept and read back.
  */
 using System.IO;
 using Constance;
@@ -36,6 +37,8 @@ namespace ConstanceDebugMenu.Tests
             Features.Assign(Features.RoomE, "", false);
             Features.LevelNameTemplateE.Value = "";
             Features.ExtraRoomsE.Value = "";
+            Features.Assign(Features.RoomMethodE, "", false);
+            Features.AfterTeleportE.Value = "";
             Rooms.StartReapply(new Vector3(), 0);
             if (Plugin.WarpWindowOpen) Game.Do("press F3");
             Game.CloseMenu();
@@ -80,10 +83,22 @@ namespace ConstanceDebugMenu.Tests
             Warps.Forget("P01");
             try
             {
+                // The game's last room change, ChangeRoom("P02"), is replayed with the id of the
+                // room object; an action's plain number is seconds for a TimeSpan.
+                Features.Assign(Features.RoomMethodE, "Constance.CConRoomManager.ChangeRoom", false);
+                Features.AfterTeleportE.Value = "System.TimeSpan.op_UnaryNegation(90)";
+                CConRoomManager.Instance.ChangeRoom("P02");
+                Game.Do("frames 2");
+                Warps.CallsById.Remove("P01");
+                SceneManager.LoadScene("Prod_P01");
+                Game.Do("frames 1");
                 Player.position = new Vector3(-3f, 1f, 0f);
                 Game.Do("press F3", "click P (blue)", "click P01", "frames 1");
-                Assert.Contains("Game teleport not used (the game has no level Nowhere_P01). Warped to P01 via centre of scene object 'P01'", Game.Screen);
+                Assert.Contains("Game teleport not used (the game has no level Nowhere_P01). Warped to P01 via centre of scene object 'P01'"
+                                + "  [replayed CConRoomManager.ChangeRoom; System.TimeSpan.op_UnaryNegation(90): OK -> -00:01:30", Game.Screen);
+                Assert.Contains("Room P01", Game.Screen);
                 Assert.Equal(0f, Player.position.x, 3);
+                Features.Assign(Features.RoomMethodE, "", false);
                 Game.Do("click Save here", "frames 1");
                 Assert.Contains("The current room is not known, so there is nothing to save it under", Game.Screen);
 
