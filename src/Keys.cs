@@ -132,6 +132,11 @@ namespace ConstanceDebug
             if (n.StartsWith("Keypad")) return "numpad" + n.Substring(6) + "Key";
             if (n.EndsWith("Control")) n = n.Replace("Control", "Ctrl");
             if (k == UnityEngine.KeyCode.Return) return "enterKey";
+            // These KeyCode names differ from the Keyboard property by more than the first letter.
+            if (k == UnityEngine.KeyCode.BackQuote) return "backquoteKey";
+            if (k == UnityEngine.KeyCode.Numlock) return "numLockKey";
+            if (k == UnityEngine.KeyCode.Print) return "printScreenKey";
+            if (k == UnityEngine.KeyCode.Menu) return "contextMenuKey";
             return char.ToLowerInvariant(n[0]) + n.Substring(1) + "Key";
         }
 

@@ -143,6 +143,8 @@ namespace UnityEngine
         LeftControl = 306,
         RightAlt = 307,
         LeftAlt = 308,
+        Print = 316,
+        Menu = 319,
         Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
     }
 }
