@@ -27,8 +27,6 @@ namespace ConstanceDebug {
         public static object   LastInstance;
         public static object[] LastArgs;
         public static int      Calls;
-        private static string       _methodSpec;
-        private static MethodInfo   _method;
 
         /// <summary>
         /// Stores a copy of the argument array, so later changes to the caller's array leave the
@@ -196,7 +194,6 @@ namespace ConstanceDebug {
         // --- re-apply window (the world rolls the player back for a few frames) ---------------------
         private static Vector3 _reapplyPos;
         private static int     _reapplyLeft;
-        private static float   _nextLearn;
         private static bool    _reapplyKeepVelocity;
 
         /// <summary>
