@@ -95,9 +95,9 @@ internal partial class DebugWindow
         if (GUILayout.Button("Apply words", GUILayout.Width(140))) Plugin.Defer(delegate { Hitboxes.HazardWords = _hzBuf; Hitboxes.EnemyWords = _enBuf; Hitboxes.GroundWords = _grBuf; });
         if (GUILayout.Button("Back to defaults", GUILayout.Width(140))) Plugin.Defer(delegate
         {
-            _hzBuf = "hazard,spike,trap,lava,acid,thorn,deadly,killzone,kill zone,damagezone,damage zone,saw,laser,poison,needle,barb,envdamage,burn";
-            _enBuf = "enemy,enemies,boss,player,constance,hurtbox,hitbox,hurt box,hit box,attack,projectile,bullet,minion,foe,monster,creature,weapon";
-            _grBuf = "ground,floor,platform,wall,solid,terrain,geometry,oneway,one way,ceiling,slope,collision,blocker";
+            _hzBuf = Hitboxes.DefaultHazard;
+            _enBuf = Hitboxes.DefaultEnemy;
+            _grBuf = Hitboxes.DefaultGround;
             // The defaults go into both the buffers and Hitboxes, so the text fields show what is
             // now applied.
             Hitboxes.HazardWords = _hzBuf; Hitboxes.EnemyWords = _enBuf; Hitboxes.GroundWords = _grBuf;

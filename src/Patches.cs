@@ -16,7 +16,7 @@ namespace ConstanceDebug
 {
     internal static class Patches
     {
-        private static readonly Harmony H = new Harmony("community.constance.debugmenu");
+        private static readonly Harmony H = new Harmony(Plugin.PluginGuid);
         private static readonly List<MethodBase> Patched = new List<MethodBase>();
 
         // Apply (or re-apply) the "never run" method list from the config.
