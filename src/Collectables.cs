@@ -231,9 +231,6 @@ namespace ConstanceDebug
                 break;
             }
 
-            // Clears whatever the failed binding left in the out value before falling back to the
-            // search.
-            inventory = null;
             inventory = FindInventory(trace);
             if (inventory != null) return null;
 

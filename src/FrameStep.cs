@@ -147,18 +147,17 @@ namespace ConstanceDebug
             if (!Features.Timer.IsBound || !Features.Timer.CanWrite) return;
             // Without a held value it tries to read one instead of writing. Otherwise it writes
             // the held value back on every frozen frame, undoing any change the game made.
-            if (!_timerHave) { if (Features.Timer.IsBound) ResyncTimer(); }
+            if (!_timerHave) ResyncTimer();
             else Features.Timer.TrySet(_timerExpected);
         }
 
         private static void AdvanceTimer()
         {
             if (!Features.Timer.IsBound || !Features.Timer.CanWrite) return;
-            double unit;
             // A missing held value or a failed read only resyncs, so that step does not move the
             // timer.
             if (!_timerHave || !Features.Timer.TryGetDouble(out double cur)) { ResyncTimer(); return; }
-            unit = Features.TimerUnits;
+            double unit = Features.TimerUnits;
             // If the clock really did go backwards (new save / new game), follow it rather than write over it.
             if (cur < _timerExpected - unit * 0.5) { _timerExpected = cur; return; }
             // With TimerOnlyIfMoved, only advance when the game's clock moved on its own.

@@ -28,7 +28,7 @@ namespace ConstanceDebug
         private static MethodInfo _getKey, _getKeyDown;
         private static bool _legacyFailed;
 
-        private static System.Reflection.PropertyInfo _kbCurrent, _pressedProp, _isPressedProp;
+        private static PropertyInfo _kbCurrent, _pressedProp, _isPressedProp;
         /// <summary>
         /// _isInit makes the Keyboard type lookup run at most once. _isFailed, like _legacyFailed,
         /// is never reset once set.
@@ -38,8 +38,8 @@ namespace ConstanceDebug
         /// Caches the property for each KeyCode, including null for keys with no matching property,
         /// so the name lookup does not repeat every frame.
         /// </summary>
-        private static readonly Dictionary<UnityEngine.KeyCode, System.Reflection.PropertyInfo> KeyProps =
-            new Dictionary<UnityEngine.KeyCode, System.Reflection.PropertyInfo>();
+        private static readonly Dictionary<UnityEngine.KeyCode, PropertyInfo> KeyProps =
+            new Dictionary<UnityEngine.KeyCode, PropertyInfo>();
 
         /// <summary>
         /// Captures key events for the pure-IMGUI path. Must be called from an OnGUI handler,

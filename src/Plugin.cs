@@ -115,7 +115,7 @@ namespace ConstanceDebug
             // ---- pause control -------------------------------------------------
             bool busy = GameTeleport.Busy;
             // While a teleport is in progress in frame-step mode, keep requesting steps so it can finish.
-            if (GameTeleport.Busy && FrameStep.Active) FrameStep.RequestStep();
+            if (busy && FrameStep.Active) FrameStep.RequestStep();
             // Frame-step mode owns timeScale while active, so the menu pause stands aside.
             bool shouldFreeze = MenuOpen && Features.PauseWhileOpen && !FrameStep.Active;
             if (shouldFreeze)

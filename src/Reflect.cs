@@ -293,7 +293,7 @@ namespace ConstanceDebug
             if (t.IsInstanceOfType(v)) return v;
             if (t == typeof(TimeSpan))
                 return v is string && ((string)v).Contains(":")
-                    ? (object)TimeSpan.Parse((string)v, CultureInfo.InvariantCulture)
+                    ? TimeSpan.Parse((string)v, CultureInfo.InvariantCulture)
                     : TimeSpan.FromSeconds(Convert.ToDouble(v, CultureInfo.InvariantCulture));
             if (t.IsEnum) return v is string ? Enum.Parse(t, (string)v, true) : Enum.ToObject(t, v);
             return Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
@@ -543,7 +543,7 @@ namespace ConstanceDebug
                     _chain.Clear();
                     return;
                 }
-                _chain.Add(f != null ? (MemberInfo)f : p);
+                _chain.Add(f != null ? f : p);
                 cur = f != null ? f.FieldType : p.PropertyType;
             }
             var last = _chain[_chain.Count - 1];
