@@ -87,8 +87,8 @@ namespace ConstanceDebug
         }
 
         /// <summary>Re-base the noclip position onto the player's current position without
-        /// releasing the body or turning the mode off. Used by Blink and the checkpoint
-        /// recall: after a discrete reposition the noclip tick must not see a large position
+        /// releasing the body or turning the mode off. Used by the warp and its re-apply
+        /// window: after a discrete reposition the noclip tick must not see a large position
         /// delta and treat it as a position correction again.</summary>
         public static void Resync()
         {

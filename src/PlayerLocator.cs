@@ -9,9 +9,8 @@ using UnityEngine;
 namespace ConstanceDebug
 {
     /// <summary>
-    /// Finds the root of the player object as a Transform, for the movement modes
-    /// (noclip, gravity). Unlike HealthBridge's search this is not limited to components
-    /// implementing IHealthBlock - a plain player controller has no such interface.
+    /// Finds the root of the player object as a Transform, for noclip, warping and the other
+    /// tools that move or pass the player.
     ///
     /// Order: explicit "Namespace.Type[member]" setting > GameObject tagged "Player" >
     /// health-binding fallback. The result is cached and re-resolved lazily; a destroyed

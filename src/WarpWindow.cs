@@ -15,7 +15,7 @@ namespace ConstanceDebug
     {
         private Rect _rect = new Rect(830, 30, 420, 560);
         private Vector2 _scroll;
-        /// <summary>Index into the toolbar built by AreaNames.</summary>
+        /// <summary>Index into the toolbar of areas.</summary>
         private int _area;
 
         public void Draw()
