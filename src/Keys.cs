@@ -30,10 +30,10 @@ namespace ConstanceDebug
 
         private static PropertyInfo _kbCurrent, _pressedProp, _isPressedProp;
         /// <summary>
-        /// _isInit makes the Keyboard type lookup run at most once. _isFailed, like _legacyFailed,
-        /// is never reset once set.
+        /// _inputSystemInit makes the Keyboard type lookup run at most once. _inputSystemFailed,
+        /// like _legacyFailed, is never reset once set.
         /// </summary>
-        private static bool _isInit, _isFailed;
+        private static bool _inputSystemInit, _inputSystemFailed;
         /// <summary>
         /// Caches the property for each KeyCode, including null for keys with no matching property,
         /// so the name lookup does not repeat every frame.
@@ -77,7 +77,7 @@ namespace ConstanceDebug
         /// new-system readers have failed.</summary>
         private static bool UseGui
         {
-            get { return _legacyFailed && _isFailed; }
+            get { return _legacyFailed && _inputSystemFailed; }
         }
 
         /// <summary>True exactly once per press, on whichever API the running Unity provides.</summary>
@@ -142,19 +142,19 @@ namespace ConstanceDebug
 
         private static bool InputSystem(UnityEngine.KeyCode k, bool down)
         {
-            if (_isFailed)
+            if (_inputSystemFailed)
                 return false;
             try
             {
-                if (!_isInit)
+                if (!_inputSystemInit)
                 {
-                    _isInit = true;
+                    _inputSystemInit = true;
                     Type kb = Type.GetType("UnityEngine.InputSystem.Keyboard, Unity.InputSystem");
                     if (kb != null)
                         _kbCurrent = kb.GetProperty("current", BindingFlags.Static | BindingFlags.Public);
                     // A missing package or property marks this reader failed for good. A null
                     // Keyboard.current below only returns false for this one call.
-                    if (_kbCurrent == null) { _isFailed = true; return false; }
+                    if (_kbCurrent == null) { _inputSystemFailed = true; return false; }
                 }
                 object current = _kbCurrent.GetValue(null, null);
                 if (current == null)
@@ -183,7 +183,7 @@ namespace ConstanceDebug
                 PropertyInfo p = down ? _pressedProp : _isPressedProp;
                 return p != null && (bool)p.GetValue(keyControl, null);
             }
-            catch { _isFailed = true; return false; }
+            catch { _inputSystemFailed = true; return false; }
         }
     }
 }
